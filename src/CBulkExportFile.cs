@@ -4,6 +4,7 @@ namespace Obbetec.Data.GarveDex
 	using System.Runtime.InteropServices;
 	using System.Security.Permissions;
 	using System.Runtime.CompilerServices;
+	public delegate void BULK_TRANSFER_CALLBACK(ref int rowsWritten, ref int totalRows);
 	internal class CBulkExportFile : IDisposable
 	{
 		private IntPtr context = IntPtr.Zero;

@@ -432,6 +432,8 @@ namespace Obbetec.Data.GarveDex
         }
     }
 
+    public delegate void STRESS_STATS_CALLBACK(int exec_sec, int error_sec, GCHandle userData);
+
     public class StressClient : IDisposable
     {
         private IntPtr context;

@@ -1,0 +1,6 @@
+namespace Obbetec.Data.GarveDex
+{
+	public class ObbetecCommand
+	{
+	}
+}
