@@ -5,7 +5,8 @@
    method that calls it, without _x64; Obbetec.Data.GarveDex.dll.config maps
    the decorated EntryPoints to these names. Strings arrive as UTF-16; a call
    that fails writes its message into the buffer given by SetExceptionHandler.
-   A database is a folder holding a marker file. */
+   A database is a folder holding a marker file; a table is <table>.tbl in it,
+   one row a line, fields separated by tabs. */
 #include <dlfcn.h>
 #include <errno.h>
 #include <fcntl.h>
@@ -13,6 +14,7 @@
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <sys/file.h>
 #include <sys/stat.h>
@@ -219,4 +221,98 @@ void CConnection_ctor(CConnection *self)
 void CConnection_dtor(CConnection *self)
 {
 	self->db = NULL;
+}
+
+typedef void (*BULK_TRANSFER_CALLBACK)(const int *rowsWritten, const int *totalRows);
+
+typedef struct {
+	int rowsWritten;
+} CBulkExportFile;
+
+int CBulkExportFile_GetSize(void)
+{
+	return sizeof(CBulkExportFile);
+}
+
+void CBulkExportFile_ctor(CBulkExportFile *self)
+{
+	self->rowsWritten = 0;
+}
+
+void CBulkExportFile_dtor(CBulkExportFile *self)
+{
+	(void)self;
+}
+
+static void write_csv(FILE *out, char *row)
+{
+	char *field, *next, *c;
+	for (field = row; field; field = next) {
+		next = strchr(field, '\t');
+		if (next)
+			*next++ = 0;
+		if (strpbrk(field, ",\"")) {
+			fputc('"', out);
+			for (c = field; *c; c++) {
+				if (*c == '"')
+					fputc('"', out);
+				fputc(*c, out);
+			}
+			fputc('"', out);
+		} else {
+			fputs(field, out);
+		}
+		if (next)
+			fputc(',', out);
+	}
+}
+
+void CBulkExportFile_Export(CBulkExportFile *self, CConnection *conn, const wchar16 *table, const wchar16 *file, const wchar16 *format, BULK_TRANSFER_CALLBACK callback)
+{
+	char name[PATH_MAX], tablePath[2 * PATH_MAX + 8], filePath[PATH_MAX], kind[256];
+	char *row = NULL;
+	size_t size = 0;
+	ssize_t length;
+	int totalRows = 0;
+	FILE *in, *out;
+	if (!conn->db || conn->db->lock < 0) {
+		fail("Connection is not open");
+		return;
+	}
+	to_utf8(format, kind, sizeof kind);
+	if (strcmp(kind, "csv") != 0 && strcmp(kind, "tab") != 0) {
+		fail("Unknown format: %s", kind);
+		return;
+	}
+	to_utf8(table, name, sizeof name);
+	snprintf(tablePath, sizeof tablePath, "%s/%s.tbl", conn->db->path, name);
+	if (!(in = fopen(tablePath, "r"))) {
+		fail("Table not found: %s", name);
+		return;
+	}
+	to_utf8(file, filePath, sizeof filePath);
+	if (!(out = fopen(filePath, "w"))) {
+		fclose(in);
+		fail("Cannot write file: %s", filePath);
+		return;
+	}
+	while (getline(&row, &size, in) >= 0)
+		totalRows++;
+	rewind(in);
+	self->rowsWritten = 0;
+	while ((length = getline(&row, &size, in)) >= 0) {
+		if (length > 0 && row[length - 1] == '\n')
+			row[length - 1] = 0;
+		if (kind[0] == 'c')
+			write_csv(out, row);
+		else
+			fputs(row, out);
+		fputc('\n', out);
+		self->rowsWritten++;
+		if (callback)
+			callback(&self->rowsWritten, &totalRows);
+	}
+	free(row);
+	fclose(in);
+	fclose(out);
 }

@@ -1,6 +1,7 @@
 namespace Obbetec.Data.GarveDex.Tests
 {
 	using System;
+	using System.Collections.Generic;
 	using System.IO;
 	using Xunit;
 
@@ -62,6 +63,50 @@ namespace Obbetec.Data.GarveDex.Tests
 				Fails("Database is in use: " + path, () => other.OpenInProcess(path, 100, 100, 10));
 			}
 			new CEmbeddedDB().Dispose();
+		}
+	
+		string ExportTable(CConnectionInternal conn, string format, BULK_TRANSFER_CALLBACK callback)
+		{
+			string file = Path.Combine(folder, "people." + format);
+			using (CBulkExportFile export = new CBulkExportFile())
+			{
+				export.Export(conn, "people", file, format, callback);
+			}
+			return File.ReadAllText(file);
+		}
+
+		[Fact]
+		public void ExportsATableReportingProgress()
+		{
+			File.WriteAllText(Path.Combine(path, "people.tbl"), "1\tSmith, John\tok\n2\tsays \"hi\"\tx\n3\tplain\ty\n");
+			List<string> progress = new List<string>();
+			using (CEmbeddedDB db = new CEmbeddedDB())
+			using (CConnectionInternal conn = new CConnectionInternal())
+			{
+				db.OpenInProcess(path, 100, 100, 10);
+				db.Connect(conn);
+				string csv = ExportTable(conn, "csv", delegate(ref int rowsWritten, ref int totalRows) { progress.Add(rowsWritten + "/" + totalRows); });
+				Assert.Equal("1,\"Smith, John\",ok\n2,\"says \"\"hi\"\"\",x\n3,plain,y\n", csv);
+				Assert.Equal(new[] { "1/3", "2/3", "3/3" }, progress);
+			}
+		}
+
+		[Fact]
+		public void ExportFailuresReachTheCaller()
+		{
+			File.WriteAllText(Path.Combine(path, "people.tbl"), "1\ta,b\n");
+			using (CEmbeddedDB db = new CEmbeddedDB())
+			using (CConnectionInternal conn = new CConnectionInternal())
+			using (CConnectionInternal never = new CConnectionInternal())
+			using (CBulkExportFile export = new CBulkExportFile())
+			{
+				db.OpenInProcess(path, 100, 100, 10);
+				db.Connect(conn);
+				Assert.Equal("1\ta,b\n", ExportTable(conn, "tab", null));
+				Fails("Table not found: missing", () => export.Export(conn, "missing", Path.Combine(folder, "out"), "csv", null));
+				Fails("Unknown format: xml", () => export.Export(conn, "people", Path.Combine(folder, "out"), "xml", null));
+				Fails("Connection is not open", () => export.Export(never, "people", Path.Combine(folder, "out"), "csv", null));
+			}
 		}
 	}
 }
