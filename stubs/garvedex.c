@@ -6,17 +6,21 @@
    the decorated EntryPoints to these names. Strings arrive as UTF-16; a call
    that fails writes its message into the buffer given by SetExceptionHandler.
    A database is a folder holding a marker file; a table is <table>.tbl in it,
-   one row a line, fields separated by tabs. */
+   one row a line, fields separated by tabs. The stress client sends its
+   command to a server (garvedex-server.c) as a line and counts OK replies. */
 #include <dlfcn.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
+#include <netdb.h>
+#include <pthread.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/file.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
@@ -315,4 +319,190 @@ void CBulkExportFile_Export(CBulkExportFile *self, CConnection *conn, const wcha
 	free(row);
 	fclose(in);
 	fclose(out);
+}
+
+typedef void (*STRESS_STATS_CALLBACK)(int exec_sec, int error_sec, void *userData);
+
+typedef struct {
+	int concurrentThreads, port, callbackFreq, totalQueries, totalSeconds;
+	char server[256], *line;
+	STRESS_STATS_CALLBACK callback;
+	void *userData;
+	pthread_mutex_t mutex;
+	int issued, executions, errors, running, stop; /* under mutex */
+	int reportedExecutions, reportedErrors; /* the thread that called Start only */
+	struct timespec reported;
+} CStressClient;
+
+int StressClient_GetSize(void)
+{
+	return sizeof(CStressClient);
+}
+
+void StressClient_ctor(CStressClient *self)
+{
+	memset(self, 0, sizeof *self);
+	pthread_mutex_init(&self->mutex, NULL);
+}
+
+void StressClient_dtor(CStressClient *self)
+{
+	free(self->line);
+	pthread_mutex_destroy(&self->mutex);
+}
+
+void StressClient_SetAttributes(CStressClient *self, int concurrentThreads, const wchar16 *server, int port, int isProcedure, const wchar16 *cmd, int callbackFreq, int totalQueries, int totalSeconds, STRESS_STATS_CALLBACK callback, void *userData)
+{
+	char command[4096];
+	self->concurrentThreads = concurrentThreads;
+	to_utf8(server, self->server, sizeof self->server);
+	self->port = port;
+	to_utf8(cmd, command, sizeof command);
+	free(self->line);
+	self->line = malloc(strlen(command) + 7);
+	sprintf(self->line, "%s%s\n", isProcedure ? "CALL " : "", command);
+	self->callbackFreq = callbackFreq;
+	self->totalQueries = totalQueries;
+	self->totalSeconds = totalSeconds;
+	self->callback = callback;
+	self->userData = userData;
+}
+
+static int connect_to(CStressClient *self)
+{
+	struct addrinfo hints, *found;
+	char port[16];
+	int fd;
+	memset(&hints, 0, sizeof hints);
+	hints.ai_socktype = SOCK_STREAM;
+	snprintf(port, sizeof port, "%d", self->port);
+	if (getaddrinfo(self->server, port, &hints, &found) != 0)
+		return -1;
+	fd = socket(found->ai_family, SOCK_STREAM, 0);
+	if (fd >= 0 && connect(fd, found->ai_addr, found->ai_addrlen) != 0) {
+		close(fd);
+		fd = -1;
+	}
+	freeaddrinfo(found);
+	return fd;
+}
+
+/* 1 for an OK reply, 0 for another reply, -1 when the connection failed. */
+static int query(CStressClient *self, int fd)
+{
+	char reply[256];
+	size_t n = 0;
+	char c;
+	if (send(fd, self->line, strlen(self->line), MSG_NOSIGNAL) != (ssize_t)strlen(self->line))
+		return -1;
+	while (1) {
+		if (recv(fd, &c, 1, 0) != 1)
+			return -1;
+		if (c == '\n')
+			break;
+		if (n < sizeof reply - 1)
+			reply[n++] = c;
+	}
+	if (n > 0 && reply[n - 1] == '\r')
+		n--;
+	reply[n] = 0;
+	return strcmp(reply, "OK") == 0;
+}
+
+static int take_query(CStressClient *self)
+{
+	int go;
+	pthread_mutex_lock(&self->mutex);
+	go = !self->stop && (self->totalQueries <= 0 || self->issued < self->totalQueries);
+	if (go)
+		self->issued++;
+	pthread_mutex_unlock(&self->mutex);
+	return go;
+}
+
+static void *worker(void *arg)
+{
+	CStressClient *self = arg;
+	int fd = -1, result;
+	while (take_query(self)) {
+		if (fd < 0)
+			fd = connect_to(self);
+		result = fd < 0 ? -1 : query(self, fd);
+		if (result < 0 && fd >= 0) {
+			close(fd);
+			fd = -1;
+		}
+		pthread_mutex_lock(&self->mutex);
+		if (result > 0)
+			self->executions++;
+		else
+			self->errors++;
+		pthread_mutex_unlock(&self->mutex);
+	}
+	if (fd >= 0)
+		close(fd);
+	pthread_mutex_lock(&self->mutex);
+	self->running--;
+	pthread_mutex_unlock(&self->mutex);
+	return NULL;
+}
+
+/* Calls back with executions and errors per second since the last report. */
+static void report(CStressClient *self)
+{
+	long ms = elapsed_ms(&self->reported);
+	int executions, errors;
+	if (ms < 1)
+		ms = 1;
+	pthread_mutex_lock(&self->mutex);
+	executions = self->executions - self->reportedExecutions;
+	errors = self->errors - self->reportedErrors;
+	self->reportedExecutions = self->executions;
+	self->reportedErrors = self->errors;
+	pthread_mutex_unlock(&self->mutex);
+	clock_gettime(CLOCK_MONOTONIC, &self->reported);
+	if (self->callback)
+		self->callback((int)(executions * 1000L / ms), (int)(errors * 1000L / ms), self->userData);
+}
+
+void StressClient_Start(CStressClient *self)
+{
+	int count = self->concurrentThreads > 0 ? self->concurrentThreads : 0;
+	pthread_t *threads = calloc(count + 1, sizeof *threads);
+	struct timespec start;
+	int i, running;
+	self->issued = self->executions = self->errors = self->stop = 0;
+	self->reportedExecutions = self->reportedErrors = 0;
+	self->running = count;
+	clock_gettime(CLOCK_MONOTONIC, &start);
+	self->reported = start;
+	for (i = 0; i < count; i++) {
+		if (pthread_create(&threads[i], NULL, worker, self) != 0) {
+			pthread_mutex_lock(&self->mutex);
+			self->running -= count - i;
+			pthread_mutex_unlock(&self->mutex);
+			count = i;
+		}
+	}
+	do {
+		usleep(10000);
+		pthread_mutex_lock(&self->mutex);
+		if (self->totalSeconds > 0 && elapsed_ms(&start) >= self->totalSeconds * 1000L)
+			self->stop = 1;
+		running = self->running;
+		pthread_mutex_unlock(&self->mutex);
+		if (running && self->callbackFreq > 0 && elapsed_ms(&self->reported) >= self->callbackFreq * 1000L)
+			report(self);
+	} while (running);
+	for (i = 0; i < count; i++)
+		pthread_join(threads[i], NULL);
+	free(threads);
+	report(self);
+}
+
+void StressClient_Cancel(CStressClient *self)
+{
+	pthread_mutex_lock(&self->mutex);
+	self->stop = 1;
+	pthread_mutex_unlock(&self->mutex);
 }
