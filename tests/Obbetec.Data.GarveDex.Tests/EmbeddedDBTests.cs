@@ -41,6 +41,7 @@ namespace Obbetec.Data.GarveDex.Tests
 					other.Shutdown();
 				}
 				db.Shutdown();
+				db.OpenInProcess(path, 100, 100, 10);
 			}
 		}
 
