@@ -124,8 +124,7 @@ namespace Obbetec.Data.GarveDex
         private IntPtr pch;
         public UnicodeString(string str)
         {
-            IntPtr ptr = Marshal.StringToHGlobalUni(str);
-            pch = ptr;
+            pch = Marshal.StringToHGlobalUni(str);
         }
 
         public IntPtr Value
@@ -443,24 +442,20 @@ namespace Obbetec.Data.GarveDex
         private static GCHandle internal_callback;
         static StressClient()
         {
-            internal_callback = default(GCHandle);
             internal_callback = GCHandle.Alloc(new STRESS_STATS_CALLBACK(StressClient.StatsCallback));
         }
 
         public StressClient()
         {
             new ScdriverDLLDependency();
-            IntPtr buffer;
             if (IntPtr.Size == 4)
             {
-                buffer = Marshal.AllocHGlobal(StressClient_GetSize_x86());
-                context = buffer;
+                context = Marshal.AllocHGlobal(StressClient_GetSize_x86());
                 StressClient_ctor_x86(context);
             }
             else
             {
-                buffer = Marshal.AllocHGlobal(StressClient_GetSize_x64());
-                context = buffer;
+                context = Marshal.AllocHGlobal(StressClient_GetSize_x64());
                 StressClient_ctor_x64(context);
             }
         }
@@ -633,14 +628,13 @@ namespace Obbetec.Data.GarveDex
 
         public void begin_handler()
         {
-            IntPtr ptr = msg;
             if (IntPtr.Size == 4)
             {
-                SetExceptionHandler_x86(ptr);
+                SetExceptionHandler_x86(msg);
             }
             else
             {
-                SetExceptionHandler_x64(ptr);
+                SetExceptionHandler_x64(msg);
             }
         }
 

@@ -28,10 +28,7 @@ namespace Obbetec.Data.GarveDex
             if (value.GetType() == typeof(Int16))
                 _value = (Int16)value;
             else if (value.GetType() == typeof(UInt16))
-            {
-                UInt16 _temp = (UInt16)value;
-                _value = (Int16)_temp;
-            }
+                _value = (Int16)((UInt16)value);
             else
                 throw new ArgumentException(string.Format("Invalid parameter:{0} type. Expected System::Int16, got {1}", parName, value.GetType().FullName));
             return GCHandle.Alloc(_value, GCHandleType.Pinned);
@@ -66,10 +63,7 @@ namespace Obbetec.Data.GarveDex
             if (value.GetType() == typeof(Double))
                 _value = (Double)value;
             else
-            {
-                System.DateTime _temp = (System.DateTime)value;
-                _value = _temp.ToOADate();
-            }
+                _value = ((DateTime)value).ToOADate();
             return GCHandle.Alloc(_value, GCHandleType.Pinned);
         }
         public static GCHandle ObjectToNativeFloat(object value)
@@ -89,7 +83,7 @@ namespace Obbetec.Data.GarveDex
         public static GCHandle ObjectToNativeArray(object value, ref int size)
         {
             if (value.GetType() != typeof(Byte[]))
-                throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, "Convertion error. Expected System::Byte[], got {0}", new object[1] { value.GetType().FullName }));
+                throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, "Convertion error. Expected System::Byte[], got {0}", value.GetType().FullName));
             byte[] _value = (byte[])value;
             size = _value.GetLength(0);
             return GCHandle.Alloc(_value, GCHandleType.Pinned);
