@@ -56,11 +56,11 @@ namespace Obbetec.Data.GarveDex
 			}
 			msg = System.Runtime.InteropServices.Marshal.AllocHGlobal(1024);
 		}
-		private void DisposeStep1()
+		private void DisposeManaged()
 		{
-			DisposeStep2();
+			FreeNative();
 		}
-		private void DisposeStep2()
+		private void FreeNative()
 		{
 			if (context != IntPtr.Zero)
 			{
@@ -112,11 +112,11 @@ namespace Obbetec.Data.GarveDex
 			{
 				if (disposing)
 				{
-					DisposeStep1();
+					DisposeManaged();
 				}
 				else
 				{
-					DisposeStep2();
+					FreeNative();
 				}
 			}
 			catch

@@ -45,11 +45,11 @@ namespace Obbetec.Data.GarveDex
 				CConnection_ctor_x64(context);
 			}
 		}
-		private void DisposeStep1()
+		private void DisposeManaged()
 		{
-			DisposeStep2();
+			FreeNative();
 		}
-		private void DisposeStep2()
+		private void FreeNative()
 		{
 			if (context != IntPtr.Zero)
 			{
@@ -76,11 +76,11 @@ namespace Obbetec.Data.GarveDex
 			{
 				if (disposing)
 				{
-					DisposeStep1();
+					DisposeManaged();
 				}
 				else
 				{
-					DisposeStep2();
+					FreeNative();
 				}
 			}
 			catch

@@ -93,7 +93,7 @@ namespace Obbetec.Data.GarveDex
             msg = System.Runtime.InteropServices.Marshal.AllocHGlobal(1024);
         }
 
-        void DisposeStep2()
+        void FreeNative()
         {
             if (context != IntPtr.Zero)
             {
@@ -222,7 +222,7 @@ namespace Obbetec.Data.GarveDex
 		{
 			if (disposing)
 			{
-				DisposeStep2();
+				FreeNative();
 			}
 		}
 	
