@@ -558,10 +558,10 @@ namespace Obbetec.Data.GarveDex
 
         private void __Dispose()
         {
-            __FreeString();
+            __FreeContext();
         }
 
-        private void __FreeString()
+        private void __FreeContext()
         {
             if (context != IntPtr.Zero)
             {
@@ -593,11 +593,11 @@ namespace Obbetec.Data.GarveDex
         {
             if (disposing)
             {
-                __FreeString();
+                __FreeContext();
             }
             else
             {
-                __FreeString();
+                __FreeContext();
             }
         }
 
