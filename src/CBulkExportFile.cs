@@ -11,19 +11,19 @@ namespace Obbetec.Data.GarveDex
 		private IntPtr msg = IntPtr.Zero;
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??0CBulkExportFile@scdriver@@QAE@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CBulkExportFile_ctor_x86(IntPtr p0);
+		private static extern void CBulkExportFile_ctor_x86(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??0CBulkExportFile@scdriver@@QEAA@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CBulkExportFile_ctor_x64(IntPtr p0);
+		private static extern void CBulkExportFile_ctor_x64(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??1CBulkExportFile@scdriver@@QAE@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CBulkExportFile_dtor_x86(IntPtr p0);
+		private static extern void CBulkExportFile_dtor_x86(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??1CBulkExportFile@scdriver@@QEAA@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CBulkExportFile_dtor_x64(IntPtr p0);
+		private static extern void CBulkExportFile_dtor_x64(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "?get_class_size@CBulkExportFile@scdriver@@SGHXZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
@@ -35,11 +35,11 @@ namespace Obbetec.Data.GarveDex
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Export@CBulkExportFile@scdriver@@QAEXPAVCConnection@2@PB_W11P6GXABH2@Z@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CBulkExportFile_Export_x86(IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3, IntPtr p4, BULK_TRANSFER_CALLBACK p5);
+		private static extern void CBulkExportFile_Export_x86(IntPtr thisx, IntPtr conn, IntPtr table, IntPtr filename, IntPtr format, BULK_TRANSFER_CALLBACK callback);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Export@CBulkExportFile@scdriver@@QEAAXPEAVCConnection@2@PEB_W11P6AXAEBH2@Z@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CBulkExportFile_Export_x64(IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3, IntPtr p4, BULK_TRANSFER_CALLBACK p5);
+		private static extern void CBulkExportFile_Export_x64(IntPtr thisx, IntPtr conn, IntPtr table, IntPtr filename, IntPtr format, BULK_TRANSFER_CALLBACK callback);
                                 
 		public CBulkExportFile()
 		{

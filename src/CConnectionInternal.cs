@@ -17,19 +17,19 @@ namespace Obbetec.Data.GarveDex
 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??0CConnection@scdriver@@QAE@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CConnection_ctor_x86(IntPtr p0);
+		private static extern void CConnection_ctor_x86(IntPtr thisx);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??0CConnection@scdriver@@QEAA@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CConnection_ctor_x64(IntPtr p0);
+		private static extern void CConnection_ctor_x64(IntPtr thisx);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??1CConnection@scdriver@@QAE@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CConnection_dtor_x86(IntPtr p0);
+		private static extern void CConnection_dtor_x86(IntPtr thisx);
 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??1CConnection@scdriver@@QEAA@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CConnection_dtor_x64(IntPtr p0);
+		private static extern void CConnection_dtor_x64(IntPtr thisx);
 
 		public CConnectionInternal()
 		{

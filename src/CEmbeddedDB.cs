@@ -21,59 +21,59 @@ namespace Obbetec.Data.GarveDex
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??0CEmbeddedDB@scdriver@@QAE@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_ctor_x86(IntPtr p0);
+		private static extern void CEmbeddedDB_ctor_x86(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "??0CEmbeddedDB@scdriver@@QEAA@XZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_ctor_x64(IntPtr p0);
+		private static extern void CEmbeddedDB_ctor_x64(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Create@CEmbeddedDB@scdriver@@QAEXPB_W0@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Create_x86(IntPtr p0, IntPtr p1, IntPtr p2);
+		private static extern void CEmbeddedDB_Create_x86(IntPtr thisx, IntPtr path, IntPtr enginePath);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Create@CEmbeddedDB@scdriver@@QEAAXPEB_W0@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Create_x64(IntPtr p0, IntPtr p1, IntPtr p2);
+		private static extern void CEmbeddedDB_Create_x64(IntPtr thisx, IntPtr path, IntPtr enginePath);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?OpenInProcess@CEmbeddedDB@scdriver@@QAEXPB_W0HHH@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_OpenInProcess_x86(IntPtr p0, IntPtr p1, IntPtr p2, Int32 p3, Int32 p4, Int32 p5);
+		private static extern void CEmbeddedDB_OpenInProcess_x86(IntPtr thisx, IntPtr path, IntPtr enginePath, Int32 maxLocks, Int32 memPages, Int32 maxConn);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?OpenInProcess@CEmbeddedDB@scdriver@@QEAAXPEB_W0HHH@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_OpenInProcess_x64(IntPtr p0, IntPtr p1, IntPtr p2, Int32 p3, Int32 p4, Int32 p5);
+		private static extern void CEmbeddedDB_OpenInProcess_x64(IntPtr thisx, IntPtr path, IntPtr enginePath, Int32 maxLocks, Int32 memPages, Int32 maxConn);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?OpenShared@CEmbeddedDB@scdriver@@QAEXPB_W0HHHH@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_OpenShared_x86(IntPtr p0, IntPtr p1, IntPtr p2, Int32 p3, Int32 p4, Int32 p5, Int32 p6);
+		private static extern void CEmbeddedDB_OpenShared_x86(IntPtr thisx, IntPtr path, IntPtr enginePath, Int32 maxLocks, Int32 memPages, Int32 maxConn, Int32 timeout);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?OpenShared@CEmbeddedDB@scdriver@@QEAAXPEB_W0HHHH@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_OpenShared_x64(IntPtr p0, IntPtr p1, IntPtr p2, Int32 p3, Int32 p4, Int32 p5, Int32 p6);
+		private static extern void CEmbeddedDB_OpenShared_x64(IntPtr thisx, IntPtr path, IntPtr enginePath, Int32 maxLocks, Int32 memPages, Int32 maxConn, Int32 timeout);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Close@CEmbeddedDB@scdriver@@QAEXXZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Close_x86(IntPtr p0);
+		private static extern void CEmbeddedDB_Close_x86(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Close@CEmbeddedDB@scdriver@@QEAAXXZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Close_x64(IntPtr p0);
+		private static extern void CEmbeddedDB_Close_x64(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Shutdown@CEmbeddedDB@scdriver@@QAEXXZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Shutdown_x86(IntPtr p0);
+		private static extern void CEmbeddedDB_Shutdown_x86(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Shutdown@CEmbeddedDB@scdriver@@QEAAXXZ", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Shutdown_x64(IntPtr p0);
+		private static extern void CEmbeddedDB_Shutdown_x64(IntPtr thisx);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x86.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Connect@CEmbeddedDB@scdriver@@QAEXPAVCConnection@2@@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Connect_x86(IntPtr p0, IntPtr p1);
+		private static extern void CEmbeddedDB_Connect_x86(IntPtr thisx, IntPtr conn);
                                 
 		[DllImport("Obbetec.Data.GarveDexNative.x64.dll", CallingConvention = CallingConvention.ThisCall, EntryPoint = "?Connect@CEmbeddedDB@scdriver@@QEAAXPEAVCConnection@2@@Z", CharSet = CharSet.Auto, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
 		[MethodImplAttribute(MethodImplOptions.ForwardRef)]
-		private static extern void CEmbeddedDB_Connect_x64(IntPtr p0, IntPtr p1);
+		private static extern void CEmbeddedDB_Connect_x64(IntPtr thisx, IntPtr conn);
                                 
         public CEmbeddedDB()
         {
